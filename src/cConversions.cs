@@ -50,6 +50,19 @@ namespace OBROLIAUtils
 		}
 
 		/// <summary>
+		/// Copies the bytes at a pointer returned by SQLite, such as a BLOB, into a new array.
+		/// </summary>
+		/// <param name="pBuffer">Adresse des octets</param>
+		/// <param name="iLength">Nombre d'octets</param>
+		/// <returns>Octets lus</returns>
+		public static byte[] sysPointerToBytes( IntPtr pBuffer , int iLength )
+		{
+			byte[] aBytes = new byte[iLength];
+			if ( iLength > 0 ) Marshal.Copy( pBuffer , aBytes , 0 , iLength );
+			return aBytes;
+		}
+
+		/// <summary>
 		/// Handle of the allocator used by sysStringToPointer, to be passed to HeapFree.
 		/// </summary>
 		/// <returns>Handle de l'allocateur</returns>

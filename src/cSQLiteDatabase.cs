@@ -111,7 +111,7 @@ namespace SQLiteUtils
 		private static extern int sqlite3_column_type( IntPtr statement , int columnNumber );
 
 		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
-		private static extern int sqlite3_column_int( IntPtr statement , int columnNumber );
+		private static extern long sqlite3_column_int64( IntPtr statement , int columnNumber );
 
 		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern double sqlite3_column_double( IntPtr statement , int columnNumber );
@@ -121,6 +121,9 @@ namespace SQLiteUtils
 
 		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern IntPtr sqlite3_column_blob( IntPtr statement , int columnNumber );
+
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
+		private static extern int sqlite3_column_bytes( IntPtr statement , int columnNumber );
 
 		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern IntPtr sqlite3_column_table_name( IntPtr statement , int columnNumber );
@@ -726,14 +729,20 @@ namespace SQLiteUtils
 				returnCode = ReadNextRow( statementPointer , ref dtDestination );
 			}
 
+			// Only SQL_DONE means every row was read; any other code is an error of the step.
+			if ( returnCode != SQL_DONE )
+			{
+				sErrorMsg = "Error executing query: \"" + query + "\"!\n" +
+				            cConversions.sysPointerToString( sqlite3_errmsg( database ) );
+			}
+
 			// Cleanup
 			sqlite3_finalize( statementPointer );
 			// This pairs with BeginLoadData, which turned off notifications and constraint checks
 			// during the load.
 			dtDestination.EndLoadData();
 
-			// Return success
-			return true;
+			return returnCode == SQL_DONE;
 		}
 
 		private int ReadFirstRow( IntPtr statement , ref DataTable table )
@@ -799,14 +808,14 @@ namespace SQLiteUtils
 						case (int) SQLiteDataTypes.INT:
 							if ( addCol )
 							{
-								table.Columns.Add( fieldName , Type.GetType( "System.Int32" ) );
+								table.Columns.Add( fieldName , Type.GetType( "System.Int64" ) );
 							}
-							oArray[i] = sqlite3_column_int( statement , i );
+							oArray[i] = sqlite3_column_int64( statement , i );
 							break;
 						case (int) SQLiteDataTypes.FLOAT:
 							if ( addCol )
 							{
-								table.Columns.Add( fieldName , Type.GetType( "System.Single" ) );
+								table.Columns.Add( fieldName , Type.GetType( "System.Double" ) );
 							}
 							oArray[i] = sqlite3_column_double( statement , i );
 							break;
@@ -820,17 +829,18 @@ namespace SQLiteUtils
 						case (int) SQLiteDataTypes.BLOB:
 							if ( addCol )
 							{
-								table.Columns.Add( fieldName , Type.GetType( "System.String" ) );
+								table.Columns.Add( fieldName , Type.GetType( "System.Byte[]" ) );
 							}
-							oArray[i] = cConversions.sysPointerToString( sqlite3_column_blob( statement , i ) );
+							oArray[i] = cConversions.sysPointerToBytes( sqlite3_column_blob( statement , i ) , sqlite3_column_bytes( statement , i ) );
 							break;
 						default:
 							if ( addCol )
 							{
 								table.Columns.Add( fieldName , Type.GetType( "System.String" ) );
 							}
-							// SQL NULL values are stored as an empty string, not as DBNull.
-							oArray[i] = "";
+							// SQL NULL values are stored as an empty string in a String column, and as DBNull
+							// in a column of any other type.
+							oArray[i] = table.Columns[fieldName].DataType == typeof( string ) ? (object) "" : DBNull.Value;
 							break;
 					}
 				}
@@ -858,7 +868,7 @@ namespace SQLiteUtils
 				switch ( type )
 				{
 					case (int) SQLiteDataTypes.INT:
-						oArray[i] = sqlite3_column_int( statement , i );
+						oArray[i] = sqlite3_column_int64( statement , i );
 						break;
 					case (int) SQLiteDataTypes.FLOAT:
 						oArray[i] = sqlite3_column_double( statement , i );
@@ -867,10 +877,10 @@ namespace SQLiteUtils
 						oArray[i] = cConversions.sysPointerToString( sqlite3_column_text( statement , i ) );
 						break;
 					case (int) SQLiteDataTypes.BLOB:
-						oArray[i] = cConversions.sysPointerToString( sqlite3_column_blob( statement , i ) );
+						oArray[i] = cConversions.sysPointerToBytes( sqlite3_column_blob( statement , i ) , sqlite3_column_bytes( statement , i ) );
 						break;
 					default:
-						oArray[i] = "";
+						oArray[i] = table.Columns[i].DataType == typeof( string ) ? (object) "" : DBNull.Value;
 						break;
 				}
 			}

@@ -44,7 +44,7 @@ namespace SQLiteUtils.Tests
 		private static int CountRows( cSQLiteDatabase db )
 		{
 			DataTable dt = new DataTable();
-			return db.ExecuteQuery( "SELECT count(*) FROM t" , ref dt ) ? (int) dt.Rows[0][0] : -1;
+			return db.ExecuteQuery( "SELECT count(*) FROM t" , ref dt ) ? (int) (long) dt.Rows[0][0] : -1;
 		}
 
 		private static string Header( string sPath )
@@ -90,19 +90,21 @@ namespace SQLiteUtils.Tests
 		{
 			cSQLiteDatabase db = new cSQLiteDatabase();
 			db.OpenDatabase( FilePath( "a.db" ) , MODE );
-			db.ExecuteNonQuery( "CREATE TABLE v ( i INTEGER , r REAL , s TEXT , n TEXT ); INSERT INTO v VALUES ( 7 , 2.5 , 'é' , NULL ) , ( 8 , 0.5 , 'x' , NULL )" );
+			db.ExecuteNonQuery( "CREATE TABLE v ( i INTEGER PRIMARY KEY , r REAL , s TEXT , n TEXT , b BLOB ); INSERT INTO v VALUES ( 7 , 0.1 , 'é' , NULL , x'610062' ) , ( 8000000000 , NULL , 'x' , NULL , NULL )" );
 
 			DataTable dt = new DataTable();
-			Assert.True( db.ExecuteQuery( "SELECT i , r , s , n FROM v WHERE s <> 'ü' ORDER BY i" , ref dt ) );
+			Assert.True( db.ExecuteQuery( "SELECT i , r , s , n , b FROM v WHERE s <> 'ü' ORDER BY i" , ref dt ) );
 			Assert.Equal( "resultTable" , dt.TableName );
-			Assert.Equal( new[] { typeof( int ) , typeof( float ) , typeof( string ) , typeof( string ) } ,
-			              new[] { dt.Columns[0].DataType , dt.Columns[1].DataType , dt.Columns[2].DataType , dt.Columns[3].DataType } );
-			Assert.Equal( new object[] { 7 , 2.5f , "é" , "" } , dt.Rows[0].ItemArray );
-			Assert.Equal( new object[] { 8 , 0.5f , "x" , "" } , dt.Rows[1].ItemArray );
+			Assert.Equal( new[] { typeof( long ) , typeof( double ) , typeof( string ) , typeof( string ) , typeof( byte[] ) } ,
+			              new[] { dt.Columns[0].DataType , dt.Columns[1].DataType , dt.Columns[2].DataType , dt.Columns[3].DataType , dt.Columns[4].DataType } );
+			Assert.Equal( new object[] { 7L , 0.1 , "é" , "" , new byte[] { 0x61 , 0 , 0x62 } } , dt.Rows[0].ItemArray );
+			Assert.Equal( new object[] { 8000000000L , DBNull.Value , "x" , "" , DBNull.Value } , dt.Rows[1].ItemArray );
 			Assert.Equal( 2 , dt.Rows.Count );
 
 			Assert.False( db.ExecuteQuery( "SELECT * FROM missing" , ref dt ) );
 			Assert.StartsWith( "Error preparing query" , db.GetErrorMsg() );
+			Assert.False( db.ExecuteQuery( "INSERT INTO v ( i ) VALUES ( 7 )" , ref dt ) );
+			Assert.Contains( "UNIQUE constraint failed" , db.GetErrorMsg() );
 			db.CloseDatabase();
 		}
 
