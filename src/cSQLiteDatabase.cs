@@ -209,9 +209,9 @@ namespace SQLiteUtils
 			// be longer than the apparent initial value.)
 
 			IntPtr fileNamePtr = cConversions.sysStringToPointer( baseName );
-			// The file name buffer is released right after sqlite3_open returns, because SQLite
+			// The file name buffer is released right after sqlite3_open_v2 returns, because SQLite
 			// keeps its own copy of the name; the pointer must not be reused afterwards.
-			int retCode = sqlite3_open( fileNamePtr , out database );
+			int retCode = sqlite3_open_v2( fileNamePtr , out database , iMode , IntPtr.Zero );
 			cConversions.HeapFree( cConversions.GetProcessHeap() , 0 , fileNamePtr );
 
 			if ( retCode != SQL_OK )
@@ -230,6 +230,7 @@ namespace SQLiteUtils
 			// not be changed to compare against SQL_OK.
 			if ( retCode != 1 )
 			{
+				sqlite3_close( database );
 				database = IntPtr.Zero;
 				sErrorMsg = "Error registring functions " + baseName + "!";
 				bConnected = false;
@@ -275,6 +276,7 @@ namespace SQLiteUtils
 
 			if ( retCode != SQL_OK )
 			{
+				sqlite3_close( backupDb );
 				pTo = IntPtr.Zero;
 				sErrorMsg = "Error with opening database " + destination + "!";
 				return false;
@@ -376,7 +378,7 @@ namespace SQLiteUtils
 			// be longer than the apparent initial value.)
 
 			IntPtr fileNamePtr = cConversions.sysStringToPointer( baseName );
-			int retCode = sqlite3_open( fileNamePtr , out database );
+			int retCode = sqlite3_open_v2( fileNamePtr , out database , iMode , IntPtr.Zero );
 			cConversions.HeapFree( cConversions.GetProcessHeap() , 0 , fileNamePtr );
 
 			if ( retCode != SQL_OK )
@@ -395,6 +397,7 @@ namespace SQLiteUtils
 
 			if ( retCode != SQL_OK )
 			{
+				sqlite3_close( database );
 				database = IntPtr.Zero;
 				sErrorMsg = "Error activating encryption extension " + baseName + "!";
 				bConnected = false;
@@ -413,6 +416,7 @@ namespace SQLiteUtils
 
 				if ( retCode != SQL_OK )
 				{
+					sqlite3_close( database );
 					database = IntPtr.Zero;
 					sErrorMsg = "Error setting encryption key " + baseName + "!";
 					bConnected = false;
@@ -424,6 +428,7 @@ namespace SQLiteUtils
 			retCode = RegisterUserFunctions( database );
 			if ( retCode != 1 )
 			{
+				sqlite3_close( database );
 				database = IntPtr.Zero;
 				sErrorMsg = "Error registring functions " + baseName + "!";
 				bConnected = false;
@@ -477,6 +482,7 @@ namespace SQLiteUtils
 
 			if ( retCode != SQL_OK )
 			{
+				sqlite3_close( pDatabase );
 				pDatabase = IntPtr.Zero;
 				sErrorMsg = "Error activating encryption extension " + baseName + "!";
 				return false;
@@ -493,6 +499,7 @@ namespace SQLiteUtils
 
 				if ( retCode != SQL_OK )
 				{
+					sqlite3_close( pDatabase );
 					pDatabase = IntPtr.Zero;
 					sErrorMsg = "Error setting encryption key " + baseName + "!";
 					return false;
@@ -503,6 +510,7 @@ namespace SQLiteUtils
 			retCode = RegisterUserFunctions( pDatabase );
 			if ( retCode != 1 )
 			{
+				sqlite3_close( pDatabase );
 				pDatabase = IntPtr.Zero;
 				sErrorMsg = "Error registring functions " + baseName + "!";
 				return false;
@@ -552,6 +560,7 @@ namespace SQLiteUtils
 
 			if ( retCode != SQL_OK )
 			{
+				sqlite3_close( pDatabase );
 				pDatabase = IntPtr.Zero;
 				sErrorMsg = "Error activating encryption extension " + baseName + "!";
 				return false;
@@ -568,6 +577,7 @@ namespace SQLiteUtils
 
 				if ( retCode != SQL_OK )
 				{
+					sqlite3_close( pDatabase );
 					pDatabase = IntPtr.Zero;
 					sErrorMsg = "Error setting encryption key " + baseName + "!";
 					return false;
@@ -580,6 +590,7 @@ namespace SQLiteUtils
 
 				if ( retCode != SQL_OK )
 				{
+					sqlite3_close( pDatabase );
 					pDatabase = IntPtr.Zero;
 					sErrorMsg = "Error setting encryption key " + baseName + "!";
 					return false;
@@ -590,6 +601,7 @@ namespace SQLiteUtils
 			retCode = RegisterUserFunctions( pDatabase );
 			if ( retCode != 1 )
 			{
+				sqlite3_close( pDatabase );
 				pDatabase = IntPtr.Zero;
 				sErrorMsg = "Error registring functions " + baseName + "!";
 				return false;
@@ -671,6 +683,7 @@ namespace SQLiteUtils
 				sErrorMsg = "Error executing query: \"" + query + "\"!\n" +
 				            cConversions.sysPointerToString( sqlite3_errmsg( database ) );
 
+				sqlite3_free( errorPointer );
 				errorPointer = IntPtr.Zero;
 				queryPointer = IntPtr.Zero;
 				return false;
