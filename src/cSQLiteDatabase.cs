@@ -183,7 +183,7 @@ namespace SQLiteUtils
 		/// Contructeur 2.
 		/// </summary>
 		/// <param name="baseName">Nom de la base à ouveir.</param>
-		/// <param name="iMode">Mode働uverture.</param>
+		/// <param name="iMode">Mode d'ouverture.</param>
 		public cSQLiteDatabase( string baseName , int iMode )
 		{
 			// This constructor cannot return the result of the open; callers must check bConnected
@@ -195,7 +195,7 @@ namespace SQLiteUtils
 		/// Ouvre une base de donnée SQLite
 		/// </summary>
 		/// <param name="baseName">Nom du fichier</param>
-		/// <param name="iMode">Mode働uverture</param>
+		/// <param name="iMode">Mode d'ouverture</param>
 		/// <returns>true si tout s'est bien passé, false en cas d'erreur</returns>
 		public bool OpenDatabase( string baseName , int iMode )
 		{
