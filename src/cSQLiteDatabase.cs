@@ -238,7 +238,7 @@ namespace SQLiteUtils
 			}
 
 			// Définition du TimeOut
-			int TimeOut = sqlite3_busy_timeout( database , 10000 );
+			sqlite3_busy_timeout( database , 10000 );
 			// The connection counts as open only after the open, the function registration and the
 			// timeout have all been done.
 			bConnected = true;
@@ -436,7 +436,7 @@ namespace SQLiteUtils
 			}
 
 			// Définition du TimeOut
-			int TimeOut = sqlite3_busy_timeout( database , 10000 );
+			sqlite3_busy_timeout( database , 10000 );
 
 			bConnected = true;
 			return true;
@@ -667,7 +667,7 @@ namespace SQLiteUtils
 		{
 			sErrorMsg = "";
 
-			IntPtr errorPointer, queryPointer;
+			IntPtr errorPointer;
 			int retCode;
 
 			// Exécution de la requète
@@ -685,7 +685,6 @@ namespace SQLiteUtils
 
 				sqlite3_free( errorPointer );
 				errorPointer = IntPtr.Zero;
-				queryPointer = IntPtr.Zero;
 				return false;
 			}
 			return true;
@@ -760,7 +759,6 @@ namespace SQLiteUtils
 
 		private int ReadFirstRow( IntPtr statement , ref DataTable table )
 		{
-			bool createCols = false;
 			bool addCol = false;
 
 			// If the columns have not yet been instansiated, create them
@@ -769,7 +767,6 @@ namespace SQLiteUtils
 				// When the table has no columns, it is replaced by a new one named "resultTable";
 				// the caller sees the new table through ref.
 				table = new DataTable( "resultTable" );
-				createCols = true;
 			}
 
 			// Step through the first row
@@ -780,12 +777,6 @@ namespace SQLiteUtils
 			// The data must be extracted normally otherwise
 
 			int j;
-			Type[] numTypes = new Type[]
-			                  {
-			                  	typeof (byte) , typeof (decimal) , typeof (double) , typeof (short) , typeof (int) ,
-			                  	typeof (long) , typeof (sbyte) , typeof (float) , typeof (ushort) , typeof (uint) ,
-			                  	typeof (ulong)
-			                  };
 
 			// Statements that return no rows, such as DDL or transaction commands, skip this block
 			// and leave the table unchanged.
