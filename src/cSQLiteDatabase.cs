@@ -254,16 +254,16 @@ namespace SQLiteUtils
 		public bool MakeBackup( string origin , string destination )
 		{
 			// Open the donor database
-			IntPtr backupDb;
+			IntPtr pFrom;
 			IntPtr fileNamePtr = cConversions.sysStringToPointer( origin );
 			// Both connections stay local to this method, and every path that leaves after the
 			// backup starts closes both of them.
-			int retCode = sqlite3_open( fileNamePtr , out backupDb );
+			int retCode = sqlite3_open( fileNamePtr , out pFrom );
 			cConversions.HeapFree( cConversions.GetProcessHeap() , 0 , fileNamePtr );
 
 			if ( retCode != SQL_OK )
 			{
-				backupDb = IntPtr.Zero;
+				pFrom = IntPtr.Zero;
 				sErrorMsg = "Error with opening database " + origin + "!";
 				return false;
 			}
@@ -276,24 +276,24 @@ namespace SQLiteUtils
 
 			if ( retCode != SQL_OK )
 			{
-				sqlite3_close( backupDb );
+				sqlite3_close( pFrom );
 				pTo = IntPtr.Zero;
 				sErrorMsg = "Error with opening database " + destination + "!";
 				return false;
 			}
 
-			// Set up the backup procedure to copy from the "main" database of backupDb to the "main" database of pTo.
+			// Set up the backup procedure to copy from the "main" database of pFrom to the "main" database of pTo.
 			IntPtr mainString = cConversions.sysStringToPointer( "main" );
 			// The same "main" buffer serves as both the source and the destination schema name; it
 			// is freed only after sqlite3_backup_init has returned.
-			IntPtr pBackup = sqlite3_backup_init( pTo , mainString , backupDb , mainString );
+			IntPtr pBackup = sqlite3_backup_init( pTo , mainString , pFrom , mainString );
 			cConversions.HeapFree( cConversions.GetProcessHeap() , 0 , mainString );
 
 			if ( pBackup == IntPtr.Zero )
 			{
-				sqlite3_close( backupDb );
+				sqlite3_close( pFrom );
 				sqlite3_close( pTo );
-				backupDb = IntPtr.Zero;
+				pFrom = IntPtr.Zero;
 				pTo = IntPtr.Zero;
 
 				sErrorMsg = "Error initializing backup!";
@@ -326,9 +326,9 @@ namespace SQLiteUtils
 				sErrorMsg = "Error creating backup: " +
 				            cConversions.sysPointerToString( sqlite3_errmsg( pTo ) ) + "!";
 				sqlite3_backup_finish( pBackup );
-				sqlite3_close( backupDb );
+				sqlite3_close( pFrom );
 				sqlite3_close( pTo );
-				backupDb = IntPtr.Zero;
+				pFrom = IntPtr.Zero;
 				pTo = IntPtr.Zero;
 				if ( File.Exists( destination ) ) File.Delete( destination );
 				return false;
@@ -341,9 +341,9 @@ namespace SQLiteUtils
 				sErrorMsg = "Error finalizing backup: " +
 				            cConversions.sysPointerToString( sqlite3_errmsg( pTo ) ) + "!";
 
-				sqlite3_close( backupDb );
+				sqlite3_close( pFrom );
 				sqlite3_close( pTo );
-				backupDb = IntPtr.Zero;
+				pFrom = IntPtr.Zero;
 				pTo = IntPtr.Zero;
 
 				if ( File.Exists( destination ) ) File.Delete( destination );
@@ -351,9 +351,9 @@ namespace SQLiteUtils
 			}
 
 			// Close the database connections
-			sqlite3_close( backupDb );
+			sqlite3_close( pFrom );
 			sqlite3_close( pTo );
-			backupDb = IntPtr.Zero;
+			pFrom = IntPtr.Zero;
 			pTo = IntPtr.Zero;
 
 			return true;
@@ -650,12 +650,12 @@ namespace SQLiteUtils
 			// is returned.
 			ExecuteQuery( sqlCommand , ref dtResult );
 
-			ArrayList deLists = new ArrayList();
+			ArrayList tableNames = new ArrayList();
 			foreach ( DataRow dR in dtResult.Rows )
 			{
-				deLists.Add( dR.ItemArray[0].ToString() );
+				tableNames.Add( dR.ItemArray[0].ToString() );
 			}
-			return deLists;
+			return tableNames;
 		}
 
 		/// <summary>
