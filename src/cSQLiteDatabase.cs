@@ -75,36 +75,36 @@ namespace SQLiteUtils
 		#region Accès aux fonctions de sqlite3.dll
 
 		// database functions
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_open_v2( IntPtr fileName , out IntPtr database , int Flags , IntPtr VFS );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_open( IntPtr fileName , out IntPtr database );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_close( IntPtr database );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int RegisterUserFunctions( IntPtr database );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_exec( IntPtr database , IntPtr query , IntPtr callback , IntPtr arguments , out IntPtr error );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern IntPtr sqlite3_errmsg( IntPtr database );
 
 		// statement functions
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_prepare_v2( IntPtr database , IntPtr query , int length , out IntPtr statement ,
 		                                            out IntPtr tail );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_step( IntPtr statement );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_column_count( IntPtr statement );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern IntPtr sqlite3_column_name( IntPtr statement , int columnNumber );
 
 		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
@@ -131,29 +131,29 @@ namespace SQLiteUtils
 		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_finalize( IntPtr handle );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_busy_timeout( IntPtr _dbPointer , int _TimeOut );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_errcode( IntPtr _dbPointer );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_free( IntPtr _msgPointer );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_enable_shared_cache( int enable );
 
 		#region sqlite3_backup_init
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern IntPtr sqlite3_backup_init( IntPtr pDest , IntPtr zDestName , IntPtr pSource , IntPtr zSourceName );
 
 		#endregion
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_backup_step( IntPtr pBackup , int page );
 
-		[DllImport( "sqlite3.dll" , CallingConvention = CallingConvention.Cdecl )]
+		[DllImport( "sqlite3" , CallingConvention = CallingConvention.Cdecl )]
 		private static extern int sqlite3_backup_finish( IntPtr pBackup );
 
 		#endregion
