@@ -9,7 +9,7 @@ using Xunit;
 namespace SQLiteUtils.Tests
 {
 	/// <summary>
-	/// One test a job of cSQLiteDatabase, each on files in its own temp folder.
+	/// Tests of cSQLiteDatabase, each on files in its own temp folder.
 	/// </summary>
 	public class cSQLiteDatabaseTests : IDisposable
 	{
